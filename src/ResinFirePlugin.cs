@@ -81,7 +81,7 @@ namespace ResinFire
             ParseList(_refillPrefabs.Value, RefillTargets);
             _radiusSqr = _radius.Value * _radius.Value;
 
-            new Harmony(Guid).PatchAll(typeof(ResinFirePlugin));
+            new Harmony(Guid).CreateClassProcessor(typeof(ResinFirePlugin)).Patch();
 
             StartCoroutine(PrefabLoop());
             StartCoroutine(RefillLoop());
