@@ -113,7 +113,7 @@ namespace ResinFire
             if (_fuelItem == null) _fuelItem = ResolveFuelItem();
             // This sets the fuel on live instances. ApplyFuelToPrefabs covers the prefabs that
             // later spawns copy from.
-            if (_fuelItem != null && FuelTargets.Contains(PrefabName(__instance.gameObject)))
+            if (_enabled.Value && _fuelItem != null && FuelTargets.Contains(PrefabName(__instance.gameObject)))
                 __instance.m_fuelItem = _fuelItem;
         }
 
@@ -326,9 +326,9 @@ namespace ResinFire
                 var item = inv.GetItem(fuelName, -1, false);
                 if (item == null) continue;
 
-                // Takes no more than this chest holds or than is still missing. With avail 7, need
-                // 4 and taken 1, three are removed.
-                int n = Mathf.Min(avail, need - taken);
+                // Takes no more than this stack holds or than is still missing. With a stack of 7,
+                // need 4 and taken 1, three are removed.
+                int n = Mathf.Min(item.m_stack, need - taken);
                 // Only counts what the inventory actually released, so a failed removal never
                 // turns into free fuel.
                 if (inv.RemoveItem(item, n)) taken += n;

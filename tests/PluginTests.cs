@@ -179,6 +179,12 @@ public class PluginTests : IDisposable
 
         Assert.Equal(6f, Fuel(fire));
         Assert.Equal(3, Left(chest));
+
+        chest.GetInventory().AddItem("Resin", 5);
+        fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 1f);
+        Time.Advance(5f);
+        Assert.Equal(4f, Fuel(fire));
+        Assert.Equal(5, Left(chest));
     }
 
     [Fact]
@@ -251,6 +257,7 @@ public class PluginTests : IDisposable
         Time.Advance(11f);
 
         Assert.Same(_coal, Prefab(Listed).m_fuelItem);
+        Assert.Same(_coal, fire.m_fuelItem);
         Assert.Equal(1f, Fuel(fire));
         Assert.Equal(9, Left(chest));
     }
