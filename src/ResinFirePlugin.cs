@@ -291,7 +291,7 @@ namespace ResinFire
             // need is 4.
             int need = Mathf.CeilToInt(max - cur);
             int taken = 0;
-            int checkedC = 0;
+            int checkedContainers = 0;
             Vector3 pos = fireplace.transform.position;
 
             foreach (var c in Containers)
@@ -303,7 +303,7 @@ namespace ResinFire
                 // Compared squared against _radiusSqr, which is taken once in Awake. A Radius
                 // changed later only applies after a restart.
                 if ((c.transform.position - pos).sqrMagnitude > _radiusSqr) continue;
-                checkedC++;
+                checkedContainers++;
 
                 // Claim the chest first and leave occupied or unclaimable ones alone.
                 if (!c.IsOwner())
@@ -337,7 +337,7 @@ namespace ResinFire
             // The message tells apart an empty neighbourhood from chests that hold no fuel.
             if (taken <= 0)
             {
-                reason = checkedC == 0 ? "no containers in range" : "no " + fuelName + " in range";
+                reason = checkedContainers == 0 ? "no containers in range" : "no " + fuelName + " in range";
                 return false;
             }
 
