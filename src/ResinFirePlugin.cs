@@ -95,7 +95,7 @@ namespace ResinFire
         {
             target.Clear();
             // An empty or null value gives an empty set, which turns off that feature's targets.
-            foreach (var s in (value ?? "").Split(new[] { ',' }))
+            foreach (var s in (value ?? "").Split(','))
             {
                 var p = s.Trim();
                 if (p.Length > 0) target.Add(p);
@@ -219,8 +219,7 @@ namespace ResinFire
                     // rest of the session.
                     try
                     {
-                        string reason;
-                        bool did = Refill(fp, out reason);
+                        bool did = Refill(fp, out string reason);
                         if (reason == null) continue; // not a target fireplace
                         targets++;
                         // Any reason other than "full" counts as needing fuel, including
