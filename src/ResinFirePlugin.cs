@@ -195,7 +195,6 @@ namespace ResinFire
                 // below.
                 if (ZNet.instance == null || !ZNet.instance.IsServer())
                 {
-                    // Auto refill only runs on the server.
                     if (!_loggedNotServer)
                     {
                         // The flag makes this message log once per session, not on every cycle.
